@@ -139,7 +139,7 @@ namespace CoreAudioSample
                     if (sCommand == "Initialize")
                     {
                         // Initialize app
-                        RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Quasavia", true);
+                        RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Quasavia");
 
                         // The 0.0 to 1.0 scalar is stored as a truncated percent, for example
                         // 0.756 becomes 75.6 and then "75".
@@ -272,7 +272,7 @@ namespace CoreAudioSample
                 sValue = (iValue).ToString();
             }
 
-            RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Quasavia",true);
+            RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Quasavia");
             // Only the volume is written here; AudioCurrentMute is written only by the Initialize
             // command.
             key.SetValue("AudioCurrentVolume", sValue, RegistryValueKind.String);
