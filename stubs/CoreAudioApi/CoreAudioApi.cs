@@ -57,9 +57,9 @@ namespace CoreAudioApi
             AudioEndpointVolume = new AudioEndpointVolume(id);
         }
 
-        public string ID { get; private set; }
+        public string ID { get; }
 
-        public AudioEndpointVolume AudioEndpointVolume { get; private set; }
+        public AudioEndpointVolume AudioEndpointVolume { get; }
     }
 
     public class AudioEndpointVolume
