@@ -109,7 +109,7 @@ namespace CoreAudioApi
             try
             {
                 string line = Endpoints.Line(id);
-                // An empty file is one that is being written: look again on the next tick.
+                // No such line: the file is being written, or no longer holds this endpoint; look again later.
                 if (line != null && line != seen)
                 {
                     seen = line;
