@@ -156,6 +156,7 @@ namespace CoreAudioSample
                         {
                             key.SetValue("AudioCurrentMute", "false");
                         }
+                        key.Close();
                     }
                     else if (sCommand == "Volume")
                     {
@@ -178,6 +179,7 @@ namespace CoreAudioSample
                         Int32 iValue = Int32.Parse(sValue);
 
                         sValue = key.GetValue("AudioCurrentMute").ToString();
+                        key.Close();
 
                         // Unmute first
                         m_oMMDeviceCollection[i].AudioEndpointVolume.Mute = false;
@@ -198,6 +200,7 @@ namespace CoreAudioSample
 
                         // Set previous mute
                         sValue = key.GetValue("AudioCurrentMute").ToString();
+                        key.Close();
                         // Only the exact string "true" mutes; any other stored value unmutes.
                         if (sValue == "true")
                         {
@@ -259,11 +262,11 @@ namespace CoreAudioSample
         {
             String sValue;
 
-            // While muted, the saved volume is "0" rather than the level, so a later Restore or
-            // UnMute applies 0.
+            // While muted, the level saved before the mute is kept, so a later Restore or UnMute
+            // brings it back.
             if ( (Boolean) device.AudioEndpointVolume.Mute ) 
             {
-                sValue = "0";
+                return;
             }
             else
             {
@@ -276,6 +279,7 @@ namespace CoreAudioSample
             // Only the volume is written here; AudioCurrentMute is written only by the Initialize
             // command.
             key.SetValue("AudioCurrentVolume", sValue, RegistryValueKind.String);
+            key.Close();
 
         }
 

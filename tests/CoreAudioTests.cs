@@ -132,6 +132,7 @@ namespace CoreAudioSample.Tests
                 "last eRender DEVICE_STATE_ACTIVE 0.9 False",
                 "unplugged eRender DEVICE_STATE_UNPLUGGED 0.7 False" };
             File.WriteAllLines(file, endpoints);
+            Save("10", "false"); // UnMute below reads the saved mute as well
             frmCoreAudio form = null;
             Thread ui = new Thread(() => { form = new frmCoreAudio(); Application.Run(form); });
             ui.Start();
@@ -143,12 +144,24 @@ namespace CoreAudioSample.Tests
             endpoints[3] = "last eRender DEVICE_STATE_ACTIVE 0.25 False";
             WaitFor(endpoints, "25");
 
-            // A change made outside the form is copied, mute and volume, and saved ("0" while muted).
+            // A change made outside the form is copied and saved.
+            endpoints[1] = "main eRender DEVICE_STATE_ACTIVE 0.42 False";
+            File.WriteAllLines(file, endpoints);
+            endpoints[2] = "first eRender DEVICE_STATE_ACTIVE 0.42 False";
+            endpoints[3] = "last eRender DEVICE_STATE_ACTIVE 0.42 False";
+            WaitFor(endpoints, "42");
+
+            // A mute is copied, and the level saved before it is kept, so UnMute brings it back.
             endpoints[1] = "main eRender DEVICE_STATE_ACTIVE 0.42 True";
             File.WriteAllLines(file, endpoints);
             endpoints[2] = "first eRender DEVICE_STATE_ACTIVE 0.42 True";
             endpoints[3] = "last eRender DEVICE_STATE_ACTIVE 0.42 True";
-            WaitFor(endpoints, "0");
+            WaitFor(endpoints, "42");
+            // The command form does its work as it is made; Main's Application.Run beside the
+            // resident form's would keep that form's loop from ending under Mono.
+            new frmCoreAudio("UnMute");
+            for (int i = 1; i < 4; i++) endpoints[i] = endpoints[i].Replace("True", "False");
+            WaitFor(endpoints, "42");
 
             form.Invoke(new MethodInvoker(form.Close));
             ui.Join();
