@@ -15,10 +15,10 @@ namespace CoreAudioSample
         static void Main(string[] args)
         {
             // Find other instances and exit if is single
-            Mutex mymu = new Mutex(false, "SingleInstanceRegisterCoreAudio");
+            Mutex oMutex = new Mutex(false, "SingleInstanceRegisterCoreAudio");
             // WaitOne with a zero timeout does not block, so only the first process holding this
             // named mutex runs a command or the form; a second launch does nothing and exits.
-            if (mymu.WaitOne(0,false))
+            if (oMutex.WaitOne(0,false))
             {
                 // Check arguments
                 String sParameter = "";
@@ -36,7 +36,7 @@ namespace CoreAudioSample
                     }
                     catch (Exception)
                     {
-                        mymu.Close();
+                        oMutex.Close();
                         Application.Exit();
                     }
                 }
@@ -48,7 +48,7 @@ namespace CoreAudioSample
                     }
                     catch (Exception)
                     {
-                        mymu.Close();
+                        oMutex.Close();
                         Application.Exit();
                     }
                 }
@@ -60,7 +60,7 @@ namespace CoreAudioSample
                     }
                     catch (Exception)
                     {
-                        mymu.Close();
+                        oMutex.Close();
                         Application.Exit();
                     }
                 }
@@ -72,7 +72,7 @@ namespace CoreAudioSample
                     }
                     catch (Exception)
                     {
-                        mymu.Close();
+                        oMutex.Close();
                         Application.Exit();
                     }
                 }
@@ -84,7 +84,7 @@ namespace CoreAudioSample
                     }
                     catch (Exception)
                     {
-                        mymu.Close();
+                        oMutex.Close();
                         Application.Exit();
                     }
                 }
@@ -96,7 +96,7 @@ namespace CoreAudioSample
                 }
             }
             // Release single instance
-            mymu.Close();
+            oMutex.Close();
         }
 
     }

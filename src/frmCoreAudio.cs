@@ -22,7 +22,7 @@ namespace CoreAudioSample
         private CoreAudioApi.MMDevice device;
         CoreAudioApi.MMDeviceCollection m_oMMDeviceCollection;
 
-        bool m_bFinished;
+        bool m_bCopying;
 
         protected override void Dispose(bool disposing)
         {
@@ -92,7 +92,7 @@ namespace CoreAudioSample
             InitializeComponent();
 
             // initialize flag
-            m_bFinished = false;
+            m_bCopying = false;
             
             // Get Master device and audio collection
             MMDeviceEnumerator devEnum = new MMDeviceEnumerator();
@@ -238,9 +238,9 @@ namespace CoreAudioSample
             // This flag stops a notification that arrives during a copy pass from starting a
             // second pass, since setting the other devices' volume can raise notifications of its
             // own.
-            if (m_bFinished == false)
+            if (m_bCopying == false)
             {
-                m_bFinished = true;
+                m_bCopying = true;
 
                 // Set same value of all other active devices as master device
                 for (int i = 0; i < m_oMMDeviceCollection.Count; i++)
@@ -252,7 +252,7 @@ namespace CoreAudioSample
                         m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar = device.AudioEndpointVolume.MasterVolumeLevelScalar;
                     }
                 }
-                m_bFinished = false;
+                m_bCopying = false;
                 // Save changes
                 SaveAudioCurrentVolume();
             }
