@@ -144,11 +144,10 @@ namespace CoreAudioSample
                         // The 0.0 to 1.0 scalar is stored as a truncated percent, for example
                         // 0.756 becomes 75.6 and then "75".
                         Int32 iValue = (Int32)(m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar * 100);
-                        string sValue = (iValue).ToString();
+                        string sValue = iValue.ToString();
                         key.SetValue("AudioCurrentVolume", sValue);
                         
-                        Boolean bValue = (Boolean)m_oMMDeviceCollection[i].AudioEndpointVolume.Mute;
-                        if (bValue)
+                        if (m_oMMDeviceCollection[i].AudioEndpointVolume.Mute)
                         {
                             key.SetValue("AudioCurrentMute", "true");
                         }
@@ -161,7 +160,7 @@ namespace CoreAudioSample
                     else if (sCommand == "Volume")
                     {
                         // Set audio volume to 80%
-                        m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar = (float)0.8;
+                        m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar = 0.8f;
                     }
                     else if (sCommand == "Mute")
                     {
@@ -185,7 +184,7 @@ namespace CoreAudioSample
                         m_oMMDeviceCollection[i].AudioEndpointVolume.Mute = false;
 
                         // Set previous volume
-                        m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar = (float)iValue / (float)100;
+                        m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar = iValue / 100f;
                     }
                     else if (sCommand == "Restore" )
                     {
@@ -196,7 +195,7 @@ namespace CoreAudioSample
                         Int32 iValue = Int32.Parse(sValue);
 
                         // Set previous volume
-                        m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar = (float)iValue / (float)100;
+                        m_oMMDeviceCollection[i].AudioEndpointVolume.MasterVolumeLevelScalar = iValue / 100f;
 
                         // Set previous mute
                         sValue = key.GetValue("AudioCurrentMute").ToString();
@@ -264,7 +263,7 @@ namespace CoreAudioSample
 
             // While muted, the level saved before the mute is kept, so a later Restore or UnMute
             // brings it back.
-            if ( (Boolean) device.AudioEndpointVolume.Mute ) 
+            if ( device.AudioEndpointVolume.Mute ) 
             {
                 return;
             }
@@ -272,7 +271,7 @@ namespace CoreAudioSample
             {
                 //Set new volume setting
                 Int32 iValue = (Int32)( device.AudioEndpointVolume.MasterVolumeLevelScalar * 100 );
-                sValue = (iValue).ToString();
+                sValue = iValue.ToString();
             }
 
             RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Quasavia");
